@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LighthouseKeeper.Audio;
 using DefaultNamespace;
 using DefaultNamespace.Entity;
 using DefaultNamespace.Global;

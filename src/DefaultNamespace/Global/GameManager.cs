@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using DefaultNamespace.Zombie;
+using Zombie;
 using UnityEngine;
 using UnityEngine.Serialization;
 
@@ -168,7 +168,7 @@ namespace DefaultNamespace.Global
             // Counts only zombies with health above zero. Each check scans the whole scene.
             var limit = IsSecondPhase ? 16 : 11;
             var alive = 0;
-            foreach (var zombie in Object.FindObjectsByType<DefaultNamespace.Zombie.Zombie>(FindObjectsSortMode.None))
+            foreach (var zombie in Object.FindObjectsByType<Zombie.Zombie>(FindObjectsSortMode.None))
             {
                 var model = zombie.Model;
                 if (model != null && model.Health > 0 && ++alive >= limit) return true;

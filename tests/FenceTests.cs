@@ -1,0 +1,70 @@
+using System.Linq;
+using DefaultNamespace;
+using NavMeshPlus.Components;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class FenceTests
+    {
+        private static Fence MakeFence(Vector2 position, out SpriteRenderer sprite, out Sprite cracked, out Sprite splintered)
+        {
+            GameObject go = Play.Square("Fence", position, new Vector2(0.3f, 1.6f));
+            sprite = go.GetComponent<SpriteRenderer>();
+            Fence fence = go.AddComponent<Fence>();
+            Engine.SetSerialized(fence, "crackedSprite", cracked = Play.Sprite());
+            Engine.SetSerialized(fence, "splinteredSprite", splintered = Play.Sprite());
+            fence.Initialize(30);
+            return fence;
+        }
+
+        [Fact]
+        public void DamageShowsStagesThrottlesHitSoundsAndBreaksOnce()
+        {
+            Engine.StartPlaySession();
+            Fence fence = MakeFence(Vector2.zero, out SpriteRenderer sprite, out Sprite cracked, out Sprite splintered);
+            Sprite intact = sprite.sprite;
+            int destroyed = 0;
+            fence.OnFenceDestroyed.AddListener(_ => destroyed++);
+            Engine.Frame();
+
+            fence.ApplyDamage(9, null);
+            Assert.Equal(21, fence.Model.Health);
+            Assert.Same(intact, sprite.sprite);
+            Assert.Equal(1, Play.Sounds("WeaponStrike"));
+            fence.ApplyDamage(1, null);
+            Assert.Same(cracked, sprite.sprite);
+            Assert.Equal(0, Play.Sounds("FenceStrainedHit"));
+            Engine.Run(0.15f);
+            fence.ApplyDamage(10, null);
+            Assert.Same(splintered, sprite.sprite);
+            Assert.Equal(1, Play.Sounds("FenceCrackedHit"));
+
+            fence.ApplyDamage(50, null);
+            fence.ApplyDamage(5, null);
+            Assert.True(fence.IsDestroyed);
+            Assert.Equal(1, destroyed);
+            Assert.Equal(1, Play.Sounds("FenceBreak"));
+            Assert.False(sprite.enabled);
+            Assert.False(fence.Body.enabled);
+            Assert.True(fence.GetComponent<NavMeshModifier>().ignoreFromBuild);
+            Assert.Contains(Engine.AllObjects, go => go.name == "Fence break particles");
+            Engine.Run(1.5f);
+            Assert.DoesNotContain(Engine.AllObjects, go => go.name == "Fence break particles");
+        }
+
+        [Fact]
+        public void RepairNeverHealsPastMaxHealth()
+        {
+            Engine.StartPlaySession();
+            Fence fence = MakeFence(Vector2.zero, out _, out _, out _);
+            fence.ApplyDamage(3, null);
+            fence.Repair(5);
+            Assert.Equal(30, fence.Model.Health);
+            Assert.Equal(1, Play.Sounds("FenceRepaired"));
+            fence.Repair(5);
+            Assert.Equal(1, Play.Sounds("FenceRepaired"));
+        }
+    }
+}

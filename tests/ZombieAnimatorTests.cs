@@ -1,0 +1,92 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+using Zombie;
+
+namespace Tests
+{
+    public class ZombieAnimatorTests
+    {
+        private static Sprite[] Strip(int frames) => Enumerable.Range(0, frames).Select(_ => Play.Sprite()).ToArray();
+
+        private static ZombieAnimator MakeAnimator(out SpriteRenderer sprite, out object style)
+        {
+            GameObject go = Play.Square("Zombie", Vector2.zero, Vector2.one, active: false);
+            sprite = go.GetComponent<SpriteRenderer>();
+            var animator = go.AddComponent<ZombieAnimator>();
+            Type styleType = typeof(ZombieAnimator).GetNestedType("Style", BindingFlags.NonPublic);
+            style = Activator.CreateInstance(styleType);
+            Engine.SetSerialized(style, "walk", Strip(8));
+            Engine.SetSerialized(style, "attack", Strip(3));
+            Engine.SetSerialized(style, "death", Strip(2));
+            Array styles = Array.CreateInstance(styleType, 1);
+            styles.SetValue(style, 0);
+            Engine.SetSerialized(animator, "sprite", sprite);
+            Engine.SetSerialized(animator, "styles", styles);
+            go.SetActive(true);
+            Engine.Frame();
+            return animator;
+        }
+
+        private static Sprite[] Frames(object style, string strip) => (Sprite[])style.GetType().GetField(strip).GetValue(style);
+
+        [Fact]
+        public void WalksFacesAndIdles()
+        {
+            Engine.StartPlaySession();
+            ZombieAnimator animator = MakeAnimator(out SpriteRenderer sprite, out object style);
+            Sprite[] walk = Frames(style, "walk");
+            Assert.Same(walk[0], sprite.sprite);
+
+            var seen = new System.Collections.Generic.HashSet<Sprite>();
+            for (int i = 0; i < 40; i++)
+            {
+                animator.transform.position += new Vector3(-0.03f, 0f);
+                Engine.Frame();
+                seen.Add(sprite.sprite);
+            }
+            Assert.True(seen.Count >= 6 && seen.All(walk.Contains));
+            Assert.True(sprite.flipX);
+            animator.transform.position += new Vector3(0.03f, 0f);
+            Engine.Frame();
+            Assert.False(sprite.flipX);
+            Engine.Run(0.1f);
+            Assert.Same(walk[0], sprite.sprite);
+        }
+
+        [Fact]
+        public void AttackImpactsAtItsEndCancelsAndDeathCompletes()
+        {
+            Engine.StartPlaySession();
+            ZombieAnimator animator = MakeAnimator(out SpriteRenderer sprite, out object style);
+            int impacts = 0, completions = 0;
+
+            animator.PlayAttack(new Vector2(-2f, 0f), () => impacts++);
+            Assert.Same(Frames(style, "attack")[0], sprite.sprite);
+            Assert.True(sprite.flipX);
+            Engine.Run(0.2f);
+            Assert.Equal(0, impacts);
+            Engine.Run(0.1f);
+            Assert.Equal(1, impacts);
+            Assert.False(animator.IsPlaying);
+
+            animator.PlayAttack(new Vector2(2f, 0f), () => impacts++);
+            animator.CancelAttack();
+            Assert.False(animator.IsPlaying);
+            Assert.Same(Frames(style, "walk")[0], sprite.sprite);
+            Engine.Run(0.5f);
+            Assert.Equal(1, impacts);
+
+            animator.PlayDeath(() => completions++);
+            animator.CancelAttack();
+            Assert.True(animator.IsPlaying);
+            Assert.Same(Frames(style, "death")[0], sprite.sprite);
+            Engine.Run(0.1f);
+            Assert.Equal(0, completions);
+            Engine.Run(0.1f);
+            Assert.Equal(1, completions);
+        }
+    }
+}
