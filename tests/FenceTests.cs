@@ -1,5 +1,6 @@
 using System.Linq;
 using DefaultNamespace;
+using DefaultNamespace.Global;
 using NavMeshPlus.Components;
 using UnityEngine;
 using Xunit;
@@ -52,6 +53,62 @@ namespace Tests
             Assert.Contains(Engine.AllObjects, go => go.name == "Fence break particles");
             Engine.Run(1.5f);
             Assert.DoesNotContain(Engine.AllObjects, go => go.name == "Fence break particles");
+        }
+
+        [Fact]
+        public void ABrokenFenceRepairedToFullStandsAgain()
+        {
+            Engine.StartPlaySession();
+            var navigation = new GameObject("Navigation").AddComponent<RuntimeNavMesh2D>();
+            Fence fence = Play.Fence(Vector2.zero);
+            fence.SetNavigation(navigation);
+            int restored = 0;
+            fence.OnFenceRestored.AddListener(_ => restored++);
+            Engine.Run(0.1f);
+            fence.ApplyDamage(30, null);
+            Engine.Run(0.1f);
+            Assert.False(navigation.IsUpdating);
+
+            fence.Repair(29);
+            Assert.True(fence.IsDestroyed);
+            fence.Repair(5);
+            Assert.False(fence.IsDestroyed);
+            Assert.True(fence.Body.enabled && fence.GetComponent<SpriteRenderer>().enabled);
+            Assert.False(fence.GetComponent<NavMeshModifier>().ignoreFromBuild);
+            Assert.Contains(Engine.AllObjects, go => go.name == "Fence restore dust");
+            Assert.True(navigation.IsUpdating);
+            Assert.Equal(1, restored);
+        }
+
+        [Fact]
+        public void RestoreWaitsForZombiesAndPushesPlayersClearOnlyWhenFree()
+        {
+            Engine.StartPlaySession();
+            Fence fence = Play.Fence(Vector2.zero);
+            fence.ApplyDamage(30, null);
+            GameObject zombie = Play.Square("Zombie", new Vector2(0.1f, 0.5f), new Vector2(0.6f, 0.6f));
+            zombie.AddComponent<Zombie.Zombie>();
+            fence.Repair(30);
+            Engine.Frame();
+            Assert.True(fence.IsDestroyed);
+            Object.Destroy(zombie);
+            Engine.Frame();
+            Engine.Frame();
+            Assert.False(fence.IsDestroyed);
+
+            Player player = Play.Player(new Vector2(0f, 0f));
+            fence.ApplyDamage(30, null);
+            Play.Square("Crate", new Vector2(0.6f, 0f), new Vector2(0.3f, 0.3f)).AddComponent<BoxCollider2D>();
+            fence.Repair(30);
+            Engine.Frame();
+            Assert.True(fence.IsDestroyed);
+            Assert.Equal(0f, player.transform.position.x);
+
+            Object.Destroy(Engine.AllObjects.Single(go => go.name == "Crate"));
+            Engine.Frame();
+            Engine.Frame();
+            Assert.False(fence.IsDestroyed);
+            Assert.Equal(0.15f + 0.06f, player.GetComponent<BoxCollider2D>().bounds.min.x, 3);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using DefaultNamespace;
 using UnityEngine;
 using Xunit;
 
@@ -20,6 +21,20 @@ namespace Tests
             go.transform.localScale = size;
             go.AddComponent<SpriteRenderer>().sprite = Sprite();
             return go;
+        }
+
+        public static Fence Fence(Vector2 position, int health = 30)
+        {
+            Fence fence = Square("Fence", position, new Vector2(0.3f, 1.6f)).AddComponent<Fence>();
+            fence.Initialize(health);
+            return fence;
+        }
+
+        public static Player Player(Vector2 position)
+        {
+            Player player = Square("Player", position, new Vector2(0.65f, 0.85f)).AddComponent<Player>();
+            Engine.Frame();
+            return player;
         }
 
         public static int Sounds(string sound) => Engine.LogLines.Count(line => line == "Sound: " + sound);
