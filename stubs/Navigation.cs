@@ -257,15 +257,13 @@ namespace UnityEngine.AI
         public bool isPathStale => hasPath && _pathVersion != NavMesh.Version;
         public bool isOnNavMesh => isActiveAndEnabled && NavMesh.Current && NavMesh.Current.Nearest(Position, radius * 2f) != null;
 
-        private Vector2 Position => _position ?? transform.position;
+        private Vector3 Position => _position ?? transform.position;
 
         public Vector3 nextPosition
         {
-            get => NavMesh.Current && NavMesh.Current.Nearest(Position, float.PositiveInfinity) is Vector2 onMesh ? new Vector3(onMesh.x, onMesh.y, Position3.z) : Position3;
+            get => NavMesh.Current && NavMesh.Current.Nearest(Position, float.PositiveInfinity) is Vector2 onMesh ? new Vector3(onMesh.x, onMesh.y, Position.z) : Position;
             set => _position = value;
         }
-
-        private Vector3 Position3 => _position ?? transform.position;
 
         public Vector3 steeringTarget => hasPath ? _corners[NextCorner()] : nextPosition;
 
