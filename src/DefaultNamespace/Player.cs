@@ -1,12 +1,14 @@
+using DefaultNamespace.Entity;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
 namespace DefaultNamespace
 {
     [DisallowMultipleComponent]
-    public class Player : MonoBehaviour
+    public class Player : MonoBehaviour, IDamageable
     {
         [SerializeField, Min(0f)] private float speed = 4f;
+        [SerializeField, Min(1)] private int health = 100;
         [Tooltip("Optional asset with Player/Move (Vector2). Leave empty for built-in WASD.")]
         [SerializeField] private InputActionAsset inputActions;
 
@@ -18,6 +20,7 @@ namespace DefaultNamespace
         private InputActionMap _map;
         private InputAction _move;
         private CharacterMotor2D _motor;
+        public Entity.Entity Model;
         /// <summary>
         /// Written and read by FenceRepair. A selection frame of −1 means no choice has been made
         /// yet.
@@ -34,6 +37,7 @@ namespace DefaultNamespace
 
         protected virtual void Awake()
         {
+            Model = new Entity.Entity { MaxHealth = health, Health = health };
             if (UsesExternalMovement) return;
             _motor = GetComponent<CharacterMotor2D>();
             if (_motor == null) _motor = gameObject.AddComponent<CharacterMotor2D>();
@@ -55,6 +59,9 @@ namespace DefaultNamespace
                 .With("Left", "<Keyboard>/a")
                 .With("Right", "<Keyboard>/d");
         }
+
+        /// <summary>Only whole points reach the model.</summary>
+        public void ApplyDamage(float damage) => Model?.Damage(Mathf.FloorToInt(damage));
 
         public void ConfigureObstacleLayers(LayerMask layers)
         {

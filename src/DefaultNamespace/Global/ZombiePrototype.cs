@@ -13,12 +13,15 @@ namespace DefaultNamespace.Global
         private readonly List<Fence> _fences = new List<Fence>();
         private readonly List<Zombie.Zombie> _zombies = new List<Zombie.Zombie>();
         private GameObject _world;
+        private RuntimeNavMesh2D _navigation;
         private Player _player;
         private ZombieSO _config;
         private Texture2D _texture;
         private Sprite _sprite;
         private Material _material;
         private int _spawnIndex;
+        /// <summary>The fences' own layer, the one the motors collide with.</summary>
+        private const int FenceLayer = 8;
 
         private void Start()
         {
@@ -56,6 +59,8 @@ namespace DefaultNamespace.Global
             if (_world != null) { _world.SetActive(false); Destroy(_world); }
             _world = new GameObject("Prototype actors");
             _world.transform.SetParent(transform);
+            _navigation = new GameObject("Navigation").AddComponent<RuntimeNavMesh2D>();
+            _navigation.transform.SetParent(_world.transform);
             _fences.Clear(); _zombies.Clear(); _spawnIndex = 0;
             Square("Ground", new Vector2(0, -0.2f), new Vector2(18, 7), new Color(0.12f, 0.18f, 0.19f), -10);
             for (int i = 0; i < 3; i++)
@@ -65,8 +70,10 @@ namespace DefaultNamespace.Global
                 Fence fence = Square("Fence " + (i + 1), new Vector2(0, offset), new Vector2(0.3f, 1.6f), new Color(0.74f, 0.48f, 0.24f)).AddComponent<Fence>();
                 // The middle fence has 15 health against 60 for the others, so it gives way first.
                 fence.Initialize(i == 1 ? 15 : 60); _fences.Add(fence);
+                fence.gameObject.layer = FenceLayer; fence.SetNavigation(_navigation);
             }
             _player = Square("Player", new Vector2(6, 0), new Vector2(0.65f, 0.85f), new Color(0.2f, 0.7f, 1), 2).AddComponent<Player>();
+            _player.ConfigureObstacleLayers(1 << FenceLayer);
             for (int i = 0; i < 6; i++) Spawn();
         }
 
@@ -77,6 +84,7 @@ namespace DefaultNamespace.Global
             float row = ((_spawnIndex % 3) - 1) * 1.7f;
             float x = -5f - (_spawnIndex % 2) * 1.2f;
             Zombie.Zombie zombie = Square("Zombie " + (++_spawnIndex), new Vector2(x, row), new Vector2(0.6f, 0.6f), new Color(0.42f, 0.83f, 0.35f), 1).AddComponent<Zombie.Zombie>();
+            zombie.GetComponent<CharacterMotor2D>().ObstacleLayers = 1 << FenceLayer;
             zombie.Initialize(_config, _fences, _player); _zombies.Add(zombie);
         }
 
