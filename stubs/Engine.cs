@@ -283,7 +283,7 @@ namespace UnityEngine
                 bool builtIn = type.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo field in type.GetFields(Members | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsInitOnly || field.IsNotSerialized || !(builtIn || field.IsPublic || field.IsDefined(typeof(SerializeField))))
+                    if (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute)) || !(builtIn || field.IsPublic || field.IsDefined(typeof(SerializeField))))
                         continue;
                     if (TryCopy(field.GetValue(source), map, out object value)) field.SetValue(target, value);
                 }
@@ -317,7 +317,7 @@ namespace UnityEngine
                 copy = list;
                 return true;
             }
-            if (!type.IsSerializable) return type.IsValueType;
+            if (!type.IsDefined(typeof(SerializableAttribute))) return type.IsValueType;
             if (!type.IsValueType && map.TryGetValue(value, out copy)) return true;
             copy = type.IsValueType ? value : Activator.CreateInstance(type, true);
             if (!type.IsValueType) map[value] = copy;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using Example;
 using UnityEngine;
 using Xunit;
 using Zombie;
@@ -9,22 +10,12 @@ namespace Tests
 {
     public class ZombieAnimatorTests
     {
-        private static Sprite[] Strip(int frames) => Enumerable.Range(0, frames).Select(_ => Play.Sprite()).ToArray();
-
         private static ZombieAnimator MakeAnimator(out SpriteRenderer sprite, out object style)
         {
             GameObject go = Play.Square("Zombie", Vector2.zero, Vector2.one, active: false);
             sprite = go.GetComponent<SpriteRenderer>();
-            var animator = go.AddComponent<ZombieAnimator>();
-            Type styleType = typeof(ZombieAnimator).GetNestedType("Style", BindingFlags.NonPublic);
-            style = Activator.CreateInstance(styleType);
-            Engine.SetSerialized(style, "walk", Strip(8));
-            Engine.SetSerialized(style, "attack", Strip(3));
-            Engine.SetSerialized(style, "death", Strip(2));
-            Array styles = Array.CreateInstance(styleType, 1);
-            styles.SetValue(style, 0);
-            Engine.SetSerialized(animator, "sprite", sprite);
-            Engine.SetSerialized(animator, "styles", styles);
+            ZombieAnimator animator = GameScene.AddAnimator(go);
+            style = ((Array)typeof(ZombieAnimator).GetField("styles", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(animator)).GetValue(0);
             go.SetActive(true);
             Engine.Frame();
             return animator;
@@ -66,9 +57,9 @@ namespace Tests
             animator.PlayAttack(new Vector2(-2f, 0f), () => impacts++);
             Assert.Same(Frames(style, "attack")[0], sprite.sprite);
             Assert.True(sprite.flipX);
-            Engine.Run(0.2f);
+            Engine.Run(0.3f);
             Assert.Equal(0, impacts);
-            Engine.Run(0.1f);
+            Engine.Run(0.05f);
             Assert.Equal(1, impacts);
             Assert.False(animator.IsPlaying);
 
@@ -83,9 +74,9 @@ namespace Tests
             animator.CancelAttack();
             Assert.True(animator.IsPlaying);
             Assert.Same(Frames(style, "death")[0], sprite.sprite);
-            Engine.Run(0.1f);
+            Engine.Run(0.3f);
             Assert.Equal(0, completions);
-            Engine.Run(0.1f);
+            Engine.Run(0.05f);
             Assert.Equal(1, completions);
         }
     }
