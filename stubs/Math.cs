@@ -15,7 +15,6 @@ namespace UnityEngine
         public static Vector2 one => new(1f, 1f);
         public static Vector2 left => new(-1f, 0f);
         public static Vector2 right => new(1f, 0f);
-        public static Vector2 up => new(0f, 1f);
 
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => MathF.Sqrt(sqrMagnitude);

@@ -32,13 +32,10 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public struct NavMeshBuildSettings
     {
-        public float agentRadius;
         public float voxelSize;
     }
 
@@ -224,7 +221,7 @@ namespace UnityEngine.AI
             hit = default;
             Vector2? nearest = Current ? Current.Nearest(sourcePosition, maxDistance) : null;
             if (nearest == null) return false;
-            hit = new NavMeshHit { position = nearest.Value, distance = Vector2.Distance(sourcePosition, nearest.Value), hit = true };
+            hit = new NavMeshHit { position = nearest.Value };
             return true;
         }
     }
@@ -339,7 +336,7 @@ namespace NavMeshPlus.Components
         public NavMeshData navMeshData { get; set; }
 
         /// <summary>The default agent: radius 0.5, voxels a third of it.</summary>
-        public NavMeshBuildSettings GetBuildSettings() => new() { agentRadius = AgentRadius, voxelSize = AgentRadius / 3f };
+        public NavMeshBuildSettings GetBuildSettings() => new() { voxelSize = AgentRadius / 3f };
 
         public void BuildNavMesh()
         {

@@ -199,7 +199,7 @@ namespace UnityEngine
         internal IEnumerator routine;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new();
         [NonSerialized] private Transform _parent;
@@ -208,7 +208,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => children.Count;
 
         public Vector3 position
         {
@@ -253,8 +252,6 @@ namespace UnityEngine
                 if (node == other) return true;
             return false;
         }
-
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
     public sealed class RectTransform : Transform

@@ -46,7 +46,7 @@ namespace UnityEngine
     {
         public Collider2D collider;
         public float distance;
-        public Vector2 normal, point;
+        public Vector2 normal;
     }
 
     public struct ColliderDistance2D
@@ -153,7 +153,7 @@ namespace UnityEngine
                 Bounds box = collider.bounds;
                 Vector2 min = (Vector2)box.min - extents, max = (Vector2)box.max + extents;
                 if (!Enter(origin, direction, min, max, out float enter, out Vector2 normal) || enter > distance) continue;
-                hits.Add(new RaycastHit2D { collider = collider, distance = enter, normal = normal, point = origin + direction * enter });
+                hits.Add(new RaycastHit2D { collider = collider, distance = enter, normal = normal });
             }
             return hits.OrderBy(h => h.distance).ToList();
         }
@@ -187,7 +187,7 @@ namespace UnityEngine
                 // Starting inside: distance 0, the normal out of the nearest face.
                 float left = origin.x - min.x, right = max.x - origin.x, down = origin.y - min.y, up = max.y - origin.y;
                 float least = Math.Min(Math.Min(left, right), Math.Min(down, up));
-                normal = least == left ? Vector2.left : least == right ? Vector2.right : least == down ? new Vector2(0f, -1f) : Vector2.up;
+                normal = least == left ? Vector2.left : least == right ? Vector2.right : least == down ? new Vector2(0f, -1f) : new Vector2(0f, 1f);
                 enter = 0f;
             }
             return true;

@@ -12,18 +12,11 @@ namespace UnityEngine
 {
     public class Texture2D : Object
     {
-        private readonly Color[] _pixels;
-        public int width { get; }
-        public int height { get; }
+        private readonly Color[,] _pixels;
 
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height) => _pixels = new Color[width, height];
 
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+        public void SetPixel(int x, int y, Color color) => _pixels[x, y] = color;
         public void Apply() { }
     }
 
@@ -34,13 +27,12 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader { get; }
-        public Material(Shader shader) => this.shader = shader;
+        private readonly Shader _shader;
+        public Material(Shader shader) => _shader = shader;
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         /// <summary>Local bounds: the rect in units around the pivot.</summary>
         public Bounds bounds { get; private set; }
 
@@ -49,7 +41,6 @@ namespace UnityEngine
             var size = new Vector2(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit);
             return new Sprite
             {
-                texture = texture,
                 bounds = new Bounds(new Vector3((0.5f - pivot.x) * size.x, (0.5f - pivot.y) * size.y), size)
             };
         }
@@ -61,7 +52,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public Material sharedMaterial { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
 
     public class SpriteRenderer : Renderer
@@ -129,13 +119,13 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = Array.Empty<GradientColorKey>();
-        public GradientAlphaKey[] alphaKeys { get; private set; } = Array.Empty<GradientAlphaKey>();
+        private GradientColorKey[] _colorKeys = Array.Empty<GradientColorKey>();
+        private GradientAlphaKey[] _alphaKeys = Array.Empty<GradientAlphaKey>();
 
         public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas)
         {
-            colorKeys = colors;
-            alphaKeys = alphas;
+            _colorKeys = colors;
+            _alphaKeys = alphas;
         }
     }
 
@@ -192,13 +182,12 @@ namespace UnityEngine
         public MainModule main { get; } = new();
         public EmissionModule emission { get; } = new();
         public ColorOverLifetimeModule colorOverLifetime { get; } = new();
-        public bool isPlaying { get; private set; }
-        public int particleCount => _lifetimes.Count;
+        private bool _playing;
 
         public void Play()
         {
-            if (isPlaying) return;
-            isPlaying = true;
+            if (_playing) return;
+            _playing = true;
             _time = 0f;
             Engine.Ticks.Add(Tick);
         }
@@ -212,13 +201,13 @@ namespace UnityEngine
         // particles are over, then runs its stop action.
         private bool Tick(float deltaTime)
         {
-            if (destroyed || !isPlaying) return false;
+            if (destroyed || !_playing) return false;
             if (!gameObject.activeInHierarchy) return true;
             _time += deltaTime;
             for (int i = _lifetimes.Count - 1; i >= 0; i--)
                 if ((_lifetimes[i] -= deltaTime) <= 0f) _lifetimes.RemoveAt(i);
             if (main.loop || _time < main.duration || _lifetimes.Count > 0) return true;
-            isPlaying = false;
+            _playing = false;
             if (main.stopAction == ParticleSystemStopAction.Destroy) Destroy(gameObject);
             else if (main.stopAction == ParticleSystemStopAction.Disable) gameObject.SetActive(false);
             return false;
@@ -233,7 +222,6 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         private float _soundingUntil;
-        public bool isPlaying => Time.time < _soundingUntil;
 
         public void PlayOneShot(AudioClip clip)
         {
@@ -244,7 +232,7 @@ namespace UnityEngine
 
         public void Stop()
         {
-            if (isPlaying) Engine.Log("Sound stopped");
+            if (Time.time < _soundingUntil) Engine.Log("Sound stopped");
             _soundingUntil = 0f;
         }
     }

@@ -43,9 +43,6 @@ namespace UnityEngine.Pool
         private readonly bool _collectionCheck;
         private readonly int _maxSize;
 
-        public int CountAll { get; private set; }
-        public int CountInactive => _inactive.Count;
-
         public ObjectPool(Func<T> createFunc, Action<T> actionOnGet = null, Action<T> actionOnRelease = null,
             Action<T> actionOnDestroy = null, bool collectionCheck = true, int defaultCapacity = 10, int maxSize = 10000)
         {
@@ -61,11 +58,7 @@ namespace UnityEngine.Pool
         {
             T item;
             if (_inactive.Count > 0) item = _inactive.Pop();
-            else
-            {
-                item = _create();
-                CountAll++;
-            }
+            else item = _create();
             _onGet?.Invoke(item);
             return item;
         }
@@ -76,17 +69,12 @@ namespace UnityEngine.Pool
                 throw new InvalidOperationException("Trying to release an object that has already been released to the pool.");
             _onRelease?.Invoke(item);
             if (_inactive.Count < _maxSize) _inactive.Push(item);
-            else
-            {
-                CountAll--;
-                _onDestroy?.Invoke(item);
-            }
+            else _onDestroy?.Invoke(item);
         }
 
         public void Dispose()
         {
             while (_inactive.Count > 0) _onDestroy?.Invoke(_inactive.Pop());
-            CountAll = 0;
         }
     }
 }

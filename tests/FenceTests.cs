@@ -34,9 +34,10 @@ namespace Tests
             Assert.Equal(21, fence.Model.Health);
             Assert.Same(intact, sprite.sprite);
             Assert.Equal(1, Play.Sounds("WeaponStrike"));
+            Play.Fence(new Vector2(2f, 0f)).ApplyDamage(1, null);
             fence.ApplyDamage(1, null);
             Assert.Same(cracked, sprite.sprite);
-            Assert.Equal(0, Play.Sounds("FenceStrainedHit"));
+            Assert.Equal(1, Engine.LogLines.Count(line => line.StartsWith("Sound:")));
             Engine.Run(0.15f);
             fence.ApplyDamage(10, null);
             Assert.Same(splintered, sprite.sprite);

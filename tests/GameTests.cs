@@ -42,7 +42,9 @@ namespace Tests
         {
             Engine.StartPlaySession();
             GameScene.Load();
-            var spawns = RunNotingSpawns(45f, out int mostAlive);
+            var spawns = RunNotingSpawns(4.9f, out _);
+            Assert.Equal(0, Play.Sounds("GameStart"));
+            spawns.AddRange(RunNotingSpawns(40.1f, out int mostAlive));
 
             var waves = Waves(spawns);
             Assert.InRange(waves[0][0].time, 0f, 0.1f);
@@ -51,7 +53,7 @@ namespace Tests
             Assert.All(waves.Skip(1).Zip(waves), pair => Assert.InRange(pair.First[0].time - pair.Second[0].time, 13f, 17.1f));
             Assert.Equal(spawns.Select((_, i) => (i % 3 - 1) * 3f), spawns.Select(s => (float)System.Math.Round(s.y)));
             Assert.Equal(11, mostAlive);
-            Assert.Single(Engine.LogLines, line => line == "Sound: GameStart");
+            Assert.Equal(1, Play.Sounds("GameStart"));
         }
 
         [Fact]

@@ -42,8 +42,11 @@ namespace Tests
             RuntimeNavMesh2D navigation = Field(out Fence[] fences);
             NavMeshAgent agent = Play.Square("Agent", new Vector2(-3f, 0f), Vector2.one).AddComponent<NavMeshAgent>();
 
+            GameObject wall = Play.Square("Wall", new Vector2(-8f, 0f), new Vector2(0.3f, 1f));
+            wall.layer = ObstacleLayer;
+            wall.AddComponent<BoxCollider2D>();
             Engine.Frame();
-            Assert.True(fences.All(f => f.GetComponent<NavMeshModifier>() is { overrideArea: true, area: 1 }));
+            Assert.True(wall.GetComponent<NavMeshModifier>() is { overrideArea: true, area: 1 });
             Assert.Null(navigation.Surface.navMeshData);
             Engine.Frame();
             Assert.NotNull(navigation.Surface.navMeshData);
