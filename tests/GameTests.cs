@@ -106,7 +106,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AWrongSetupIsReportedAndSpawnsNothing()
+        public void AWrongSetupOrAnOffMeshSpawnPointIsReportedAndSpawnsNothing()
         {
             Engine.StartPlaySession();
             GameManager manager = GameScene.Load();
@@ -114,6 +114,12 @@ namespace Tests
             Engine.SetSerialized(manager, "ZombieSpawnPoints", points);
             Assert.Empty(RunNotingSpawns(2f, out _));
             Assert.Contains(Engine.LogLines, line => line.StartsWith("Error: GameManager: assign"));
+
+            Engine.StartPlaySession();
+            GameScene.Load();
+            Object.FindObjectsByType<Transform>().First(t => t.name == "Spawn point").position = new Vector3(-9f, 20f);
+            Assert.Empty(RunNotingSpawns(2f, out _));
+            Assert.Contains(Engine.LogLines, line => line.Contains("is not within 0.3 units of the NavMesh"));
         }
 
         [Fact]

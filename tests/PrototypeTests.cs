@@ -72,6 +72,9 @@ namespace Tests
             Assert.Equal(6, Zombies.Length);
             Assert.Single(Engine.AllObjects, go => go.name == "Prototype actors");
             Assert.Equal(6f, Player.transform.position.x);
+            Engine.HeldKeys.Add("a");
+            Engine.Run(2f);
+            Assert.Equal(0.15f + 0.325f + 0.015f, Player.transform.position.x, 3);
         }
 
         [Fact]
