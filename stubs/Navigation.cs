@@ -262,7 +262,7 @@ namespace UnityEngine.AI
             set => _position = value;
         }
 
-        public Vector3 steeringTarget => hasPath ? _corners[NextCorner()] : nextPosition;
+        public Vector3 steeringTarget => hasPath ? _corners[NextCorner(nextPosition)] : nextPosition;
 
         /// <summary>Toward the next corner at speed; zero when stopped or within the stopping distance of the end.</summary>
         public Vector3 velocity
@@ -271,7 +271,7 @@ namespace UnityEngine.AI
             {
                 if (!hasPath || isStopped || !isActiveAndEnabled) return Vector3.zero;
                 Vector2 position = nextPosition;
-                int next = NextCorner();
+                int next = NextCorner(position);
                 float remaining = Vector2.Distance(position, _corners[next]);
                 for (int i = next; i + 1 < _corners.Count; i++) remaining += Vector2.Distance(_corners[i], _corners[i + 1]);
                 if (remaining <= Mathf.Max(stoppingDistance, 0.001f)) return Vector3.zero;
@@ -282,9 +282,8 @@ namespace UnityEngine.AI
         }
 
         // Corners that the agent has come within reach of are passed.
-        private int NextCorner()
+        private int NextCorner(Vector2 position)
         {
-            Vector2 position = nextPosition;
             while (_next < _corners.Count - 1 && Vector2.Distance(position, _corners[_next]) < 0.05f) _next++;
             return _next;
         }
