@@ -65,6 +65,13 @@ namespace Tests
             Assert.True(agent.CalculatePath(new Vector2(3f, 0f), path));
             Assert.Equal(NavMeshPathStatus.PathComplete, path.status);
             Assert.Equal(new Vector3(3f, 0f), path.corners.Last());
+
+            fences[1].Initialize(30);
+            fences[2].Initialize(30);
+            Assert.True(navigation.IsUpdating);
+            Engine.Frame();
+            Engine.Frame();
+            Assert.Equal(NavMeshPathStatus.PathPartial, PathStatus(agent, new Vector2(3f, 0f)));
         }
 
         private static ZombieFactory Factory(Camera camera, out ZombieSO settings)

@@ -246,6 +246,8 @@ namespace DefaultNamespace
                 MaxHealth = Mathf.Max(1, initialHealth),
                 Health = Mathf.Max(1, initialHealth)
             };
+            // A broken fence stands again below, so the navmesh must close its gap.
+            if (IsDestroyed) navigation?.RequestRebuild();
             IsDestroyed = false;
             DestructionOrder = 0;
             LastAttacker = null;
