@@ -20,7 +20,7 @@ namespace Example
 
         public static GameManager Load()
         {
-            _blank = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 1f);
+            _blank = Blank();
             var root = new GameObject("Game");
             root.SetActive(false);
 
@@ -76,13 +76,15 @@ namespace Example
             Type styleType = typeof(ZombieAnimator).GetNestedType("Style", BindingFlags.NonPublic);
             object style = Activator.CreateInstance(styleType);
             foreach (var (strip, frames) in new[] { ("walk", 8), ("attack", 4), ("death", 4) })
-                Engine.SetSerialized(style, strip, Enumerable.Range(0, frames).Select(_ => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 1f)).ToArray());
+                Engine.SetSerialized(style, strip, Enumerable.Range(0, frames).Select(_ => Blank()).ToArray());
             Array styles = Array.CreateInstance(styleType, 1);
             styles.SetValue(style, 0);
             Engine.SetSerialized(animator, "sprite", go.GetComponent<SpriteRenderer>());
             Engine.SetSerialized(animator, "styles", styles);
             return animator;
         }
+
+        private static Sprite Blank() => Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f), 1f);
 
         private static GameObject Square(GameObject root, string name, Vector3 position, Vector2 size, int layer = 0, bool sprite = true)
         {
