@@ -138,10 +138,10 @@ namespace DefaultNamespace
             if (_ui == null || _fence.Model == null) return;
 
             var hammerSwinging = Time.time - _lastStrike < HammerSwingDuration;
-            var damaged = Mathf.Clamp01(_fence.Model.Health / (float)_fence.Model.MaxHealth);
+            var healthFraction = Mathf.Clamp01(_fence.Model.Health / (float)_fence.Model.MaxHealth);
             // The bar is hidden at a ratio of 0 and at full health. It stays visible at full only
             // while the last swing plays, so the final strike is seen.
-            var show = damaged > 0f && (damaged < 1f || hammerSwinging);
+            var show = healthFraction > 0f && (healthFraction < 1f || hammerSwinging);
             _ui.SetActive(show);
             if (!show)
             {
@@ -157,7 +157,7 @@ namespace DefaultNamespace
                 : _fence.RepairBounds;
             // Placed 0.25 world units above the fence's top edge.
             _ui.transform.position = new Vector3(bounds.center.x, bounds.max.y + 0.25f, transform.position.z);
-            _displayedHealth = Mathf.SmoothDamp(_displayedHealth, damaged, ref _healthVelocity, 0.12f);
+            _displayedHealth = Mathf.SmoothDamp(_displayedHealth, healthFraction, ref _healthVelocity, 0.12f);
             // The fill pivots on its left edge, so only the right end moves. At half health, 68 ×
             // 0.5 = 34 units remain.
             _fill.sizeDelta = new(FillWidth * _displayedHealth, 5f);

@@ -469,7 +469,7 @@ namespace Zombie
                 return;
             }
 
-            var cornerOffset = _agent.nextPosition;
+            var agentPosition = _agent.nextPosition;
             Vector2 before = _body.position;
             Vector2 requestedMove = Vector2.ClampMagnitude(_agent.velocity, _agent.speed)
                 * Time.fixedDeltaTime;
@@ -488,7 +488,7 @@ namespace Zombie
             // Moves under 0.001 units never count as blocked.
             _blockedAlongPath = requestedMove.sqrMagnitude > 0.000001f
                 && Vector2.Dot(after - before, requestedMove) < requestedMove.sqrMagnitude * 0.75f;
-            _agent.nextPosition = new Vector3(after.x, after.y, cornerOffset.z);
+            _agent.nextPosition = new Vector3(after.x, after.y, agentPosition.z);
         }
 
         private void FenceDestroyed(Transform destroyed)

@@ -147,16 +147,16 @@ namespace Zombie
         private Popup CreatePopup()
         {
             GameObject root = new("Damage popup");
-            Transform transform = root.transform;
+            Transform popupTransform = root.transform;
             // Popups are children of the pool object, so they share its scene and are destroyed
             // with it.
-            transform.SetParent(base.transform, false);
+            popupTransform.SetParent(transform, false);
             // The shadow sorts one below the number and sits slightly down and right of it.
             return new Popup
             {
-                Root = transform,
-                Shadow = CreateText(transform, "Shadow", new Vector3(0.035f, -0.045f), SortingOrder),
-                Number = CreateText(transform, "Amount", Vector3.zero, SortingOrder + 1)
+                Root = popupTransform,
+                Shadow = CreateText(popupTransform, "Shadow", new Vector3(0.035f, -0.045f), SortingOrder),
+                Number = CreateText(popupTransform, "Amount", Vector3.zero, SortingOrder + 1)
             };
         }
 

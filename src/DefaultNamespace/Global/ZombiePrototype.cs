@@ -47,8 +47,8 @@ namespace DefaultNamespace.Global
             go.transform.SetParent(_world.transform);
             go.transform.position = position;
             go.transform.localScale = size;
-            SpriteRenderer rendered = go.AddComponent<SpriteRenderer>();
-            rendered.sprite = _sprite; rendered.sharedMaterial = _material; rendered.color = color; rendered.sortingOrder = order;
+            SpriteRenderer spriteRenderer = go.AddComponent<SpriteRenderer>();
+            spriteRenderer.sprite = _sprite; spriteRenderer.sharedMaterial = _material; spriteRenderer.color = color; spriteRenderer.sortingOrder = order;
             return go;
         }
 
