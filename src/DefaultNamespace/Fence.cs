@@ -206,8 +206,7 @@ namespace DefaultNamespace
         /// <summary>Nearest clear approach point at the given distance from the fence.</summary>
         public Vector2 AttackPosition(Vector2 from, float clearance)
         {
-            var collider = Body;
-            var point = collider.ClosestPoint(from);
+            var point = Body.ClosestPoint(from);
             var direction = from - point;
             // When from is inside or on the collider, ClosestPoint returns it unchanged. The
             // centre is then used as the direction, and if from is also the centre, left is used.

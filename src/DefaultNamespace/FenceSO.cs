@@ -7,8 +7,5 @@ namespace DefaultNamespace
     /// </summary>
     public class FenceSO : ScriptableObject
     {
-        public FenceSO()
-        {
-        }
     }
 }
