@@ -54,7 +54,7 @@ namespace DefaultNamespace
             var point = (Vector2)transform.InverseTransformPoint(from);
             var lower = box.offset - box.size * 0.5f;
             var upper = box.offset + box.size * 0.5f;
-            return (Vector2)transform.TransformPoint(new Vector2(
+            return transform.TransformPoint(new Vector2(
                 Mathf.Clamp(point.x, lower.x, upper.x),
                 Mathf.Clamp(point.y, lower.y, upper.y)));
         }

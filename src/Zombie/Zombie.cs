@@ -832,7 +832,7 @@ namespace Zombie
                         return false;
                     }
                     _destination = destination;
-                    _pathDestination = (Vector2)corners[^1];
+                    _pathDestination = corners[^1];
                     _followingPartialPath = partial;
                     _agent.stoppingDistance = partial ? 0.08f : stoppingDistance;
                     _hasDestination = true;
